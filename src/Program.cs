@@ -287,7 +287,7 @@ namespace MagSimulator
 
                         // This returns candidate paths as (value, minEdges) pairs, with the edges
                         // stored destination-first.
-                        var alltypeShortest = ShortestPath.A_Star_Threshold(g, g.Vertices[startNum], g.Vertices[endNum], curTime, driverInformation, false);
+                        List<(double value, List<EdgeModel> minEdges)> alltypeShortest = ShortestPath.A_Star_Threshold(g, g.Vertices[startNum], g.Vertices[endNum], curTime, driverInformation, false);
 
                         using StreamWriter outputFile = new StreamWriter(Path.Combine($@".\Output{g.Method.Name}.txt"), true, Encoding.UTF8);
 
