@@ -506,7 +506,7 @@ namespace MagSimulator
                             i++;
                         }
                     }
-                    fileProgression.WriteLine($"Light TH\t{lightJam}\tHard TH\t{hardJam}\tRisks\t{g.RiskRen}\tavgTimeTillRik\t{timeCounter / g.RiskRen}");
+                    fileProgression.WriteLine($"Light TH\t{lightJam}\tHard TH\t{hardJam}\tRisks\t{g.RiskRen}\tavgTimeTillRik\t{timeCounter / Math.Max(g.RiskRen, 1)}");
                 }
                 fileProgression.Close();
 
@@ -746,7 +746,7 @@ namespace MagSimulator
                     }
                 }
 
-                fileFina.WriteLine($"Light TH\t{numAllJamsAvg}\tHard TH\t{numHardJamsAvg}\tavgTimeTillRik\t{timeCountAllAvg / g.RiskRen}");
+                fileFina.WriteLine($"Light TH\t{numAllJamsAvg}\tHard TH\t{numHardJamsAvg}\tavgTimeTillRik\t{timeCountAllAvg / Math.Max(g.RiskRen, 1)}");
             }
             for (int i = 0; i < listGraphs.Count(); i++)
             {

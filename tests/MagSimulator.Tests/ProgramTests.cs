@@ -57,4 +57,16 @@ public class ProgramTests
 
         Assert.Equal(30, Report(dir, $"ProgressionOutput{guid}").Length);
     }
+
+    [Fact]
+    public void RunWithoutTripsReportsNoIncidentsInsteadOfCrashing()
+    {
+        var (dir, guid) = Run("false", "abc");
+
+        Assert.All(Report(dir, $"ProgressionOutput{guid}"), l => Assert.Contains("\tRisks\t0\tavgTimeTillRik\t0", l));
+        Assert.Equal(3, Report(dir, $"ProgressionOutput{guid}").Length);
+        var final = Report(dir, $"OutputFinal{guid}");
+        Assert.StartsWith("Light TH Def", final[0]);
+        Assert.Equal(1 + 3 + 2 * 3, final.Length);
+    }
 }
