@@ -86,6 +86,7 @@ class GraphModel
             newW.stpes = w.stpes;
             newW.stpesL = w.stpesL;
             newW.innerCoef = w.innerCoef;
+            newW.minCoef = w.minCoef;
             // Binds the copied weight to the copied edge, not the source edge, so the copy shares
             // no edges with the original.
             newW.EdgeModel = res.Edges.Where(t => t.Id == w.EdgeModel.Id).FirstOrDefault();
@@ -104,14 +105,11 @@ class GraphModel
                 newP.altPaths = new List<PathInfo>();
                 p.altPaths.ForEach(alt =>
                 {
-                    // curPath is overwritten on each alternative, so after this loop it holds the
-                    // last alternative, or the copied current path when there are none.
-                    newP.curPath = new PathInfo()
+                    newP.altPaths.Add(new PathInfo()
                     {
                         PredictedTime = alt.PredictedTime,
                         Path = new List<EdgeModel>(alt.Path),
-                    };
-                    newP.altPaths.Add(newP.curPath);
+                    });
                 });
                 newW.altPaths.Add(newP);
             });

@@ -20,7 +20,15 @@ public class GraphModelTests
     public void CopyPointsAtItsOwnPartsAndLoadingItLeavesTheSourceUntouched()
     {
         var source = Graph();
+        var weight = source.Weights[0];
+        (weight.Cost, weight.JWThreshold, weight.innerCoef, weight.minCoef) = (10, 5, 0.8, 0.2);
+        PathInfo current = new() { Path = [source.Edges[0]] }, other = new() { Path = [] };
+        weight.altPaths.Add(new AltPath { curPath = current, altPaths = [other] });
         var copy = source.CreateCopy(new MethodInfo { Name = "copy" });
+
+        // The fitted curve and a driver's current path come along.
+        Assert.Equal(weight.costFromJW(0, DateTime.Today, 4, 1), copy.Weights[0].costFromJW(0, DateTime.Today, 4, 1));
+        Assert.Equal(current.Path, copy.Weights[0].altPaths[0].curPath.Path);
 
         Assert.Same(copy.Vertices[0], copy.Edges[0].Vertice1);
         Assert.Same(copy.Vertices[1], copy.Edges[0].Vertice2);
