@@ -41,6 +41,7 @@ namespace MagSimulator.Helpers
             foreach (var weight in graphModel.Weights.Where(w => (w.EdgeModel.Vertice1.Id == fromModel.Id) && (w.costByTime(timeSampleId) > 0)))
             {
                 double realDist = distReal[weight.EdgeModel.Vertice1.Id] + weight.costByTime(timeSampleId);
+                while (visitedEdges.ContainsKey(realDist)) realDist += 0.0001;
                 visitedEdges.Add(realDist, weight.EdgeModel);
                 parentEdge[weight.EdgeModel.Vertice2.Id] = weight.EdgeModel.Id;
                 distReal[weight.EdgeModel.Vertice2.Id] = distReal[weight.EdgeModel.Vertice1.Id] + weight.costByTime(timeSampleId);
@@ -97,23 +98,19 @@ namespace MagSimulator.Helpers
                         {
                             visitedEdges.Remove(res.Value.Key);
 
-                            // SortedList rejects duplicate keys. An improvement whose cost equals
-                            // an existing key is dropped rather than nudged.
-                            if (visitedEdges.Where(t => t.Key == cost).Count() == 0)
-                            {
-                                visitedEdges.Add(cost, weight.EdgeModel);
-                                parentEdge[weight.EdgeModel.Vertice2.Id] = weight.EdgeModel.Id;
-                                distReal[weight.EdgeModel.Vertice2.Id] = distReal[weight.EdgeModel.Vertice1.Id] + weight.costByTime(timeSampleId);
-                            }
+                            // SortedList rejects duplicate keys, so an equal cost is nudged up
+                            // until the key is free.
+                            while (visitedEdges.ContainsKey(cost)) cost += 0.0001;
+                            visitedEdges.Add(cost, weight.EdgeModel);
+                            parentEdge[weight.EdgeModel.Vertice2.Id] = weight.EdgeModel.Id;
+                            distReal[weight.EdgeModel.Vertice2.Id] = distReal[weight.EdgeModel.Vertice1.Id] + weight.costByTime(timeSampleId);
                         }
                         else
                         {
-                            if (visitedEdges.Where(t => t.Key == cost).Count() == 0)
-                            {
-                                visitedEdges.Add(cost, weight.EdgeModel);
-                                parentEdge[weight.EdgeModel.Vertice2.Id] = weight.EdgeModel.Id;
-                                distReal[weight.EdgeModel.Vertice2.Id] = distReal[weight.EdgeModel.Vertice1.Id] + weight.costByTime(timeSampleId);
-                            }
+                            while (visitedEdges.ContainsKey(cost)) cost += 0.0001;
+                            visitedEdges.Add(cost, weight.EdgeModel);
+                            parentEdge[weight.EdgeModel.Vertice2.Id] = weight.EdgeModel.Id;
+                            distReal[weight.EdgeModel.Vertice2.Id] = distReal[weight.EdgeModel.Vertice1.Id] + weight.costByTime(timeSampleId);
                         }
                     }
                 }
@@ -147,6 +144,7 @@ namespace MagSimulator.Helpers
             foreach (var weight in graphModel.Weights.Where(w => w.EdgeModel.Vertice1.Id == fromModel.Id))//faz com todos os vizinhos do node inicial
             {
                 var realDist = distReal[weight.EdgeModel.Vertice1.Id] + weight.costFromJW(timeSampleId, curTime.AddSeconds(distReal[weight.EdgeModel.Vertice1.Id]), 10, 0, false, null);
+                while (visitedEdges.ContainsKey(realDist)) realDist += 0.0001;
                 visitedEdges.Add(realDist, weight.EdgeModel);
                 parentEdge[weight.EdgeModel.Vertice2.Id] = weight.EdgeModel.Id;
                 distReal[weight.EdgeModel.Vertice2.Id] = distReal[weight.EdgeModel.Vertice1.Id] + weight.costFromJW(timeSampleId, curTime.AddSeconds(distReal[weight.EdgeModel.Vertice1.Id]), 10, 0, false, null);//no lugar da distância vai ser pego o peso das vias em determinado horário
@@ -188,21 +186,17 @@ namespace MagSimulator.Helpers
                         {
                             visitedEdges.Remove(res.Value.Key);
 
-                            if (visitedEdges.Where(t => t.Key == cost).Count() == 0)
-                            {
-                                visitedEdges.Add(cost, weight.EdgeModel);
-                                parentEdge[weight.EdgeModel.Vertice2.Id] = weight.EdgeModel.Id;
-                                distReal[weight.EdgeModel.Vertice2.Id] = distReal[weight.EdgeModel.Vertice1.Id] + weight.costFromJW(timeSampleId, curTime.AddSeconds(distReal[weight.EdgeModel.Vertice1.Id]), 10, 0, false, null);
-                            }
+                            while (visitedEdges.ContainsKey(cost)) cost += 0.0001;
+                            visitedEdges.Add(cost, weight.EdgeModel);
+                            parentEdge[weight.EdgeModel.Vertice2.Id] = weight.EdgeModel.Id;
+                            distReal[weight.EdgeModel.Vertice2.Id] = distReal[weight.EdgeModel.Vertice1.Id] + weight.costFromJW(timeSampleId, curTime.AddSeconds(distReal[weight.EdgeModel.Vertice1.Id]), 10, 0, false, null);
                         }
                         else
                         {
-                            if (visitedEdges.Where(t => t.Key == cost).Count() == 0)
-                            {
-                                visitedEdges.Add(cost, weight.EdgeModel);
-                                parentEdge[weight.EdgeModel.Vertice2.Id] = weight.EdgeModel.Id;
-                                distReal[weight.EdgeModel.Vertice2.Id] = distReal[weight.EdgeModel.Vertice1.Id] + weight.costFromJW(timeSampleId, curTime.AddSeconds(distReal[weight.EdgeModel.Vertice1.Id]), 10, 0, false, null);
-                            }
+                            while (visitedEdges.ContainsKey(cost)) cost += 0.0001;
+                            visitedEdges.Add(cost, weight.EdgeModel);
+                            parentEdge[weight.EdgeModel.Vertice2.Id] = weight.EdgeModel.Id;
+                            distReal[weight.EdgeModel.Vertice2.Id] = distReal[weight.EdgeModel.Vertice1.Id] + weight.costFromJW(timeSampleId, curTime.AddSeconds(distReal[weight.EdgeModel.Vertice1.Id]), 10, 0, false, null);
                         }
                     }
                 }
@@ -216,7 +210,7 @@ namespace MagSimulator.Helpers
         /// Returns up to five routes as (travel seconds, edges), each edge list ordered from the
         /// destination back to the start. The first route sets a cost ceiling for the others,
         /// routes whose vertex sequence repeats an earlier one end the search, and null is returned
-        /// when curTime falls in no time set.
+        /// when curTime falls in no time set. A popped arrival in no time set also ends the search.
         /// </summary>
         public static List<(double price, List<EdgeModel> path)> A_Star_Threshold(GraphModel graphModel, VerticeModel fromModel, VerticeModel toModel, DateTime curTime, DriverInformation di, bool renavigate = false)
         {
@@ -304,6 +298,11 @@ namespace MagSimulator.Helpers
                     }
 
                     curTimeSet = graphModel.TimeSets.FirstOrDefault(t => t.timeFrom <= curTime.AddSeconds(distReal[cur.Value.Vertice2.Id]) && t.timeTo > curTime.AddSeconds(distReal[cur.Value.Vertice2.Id]));
+                    if (curTimeSet == null)
+                    {
+                        t = false;
+                        break;
+                    }
                     timeSampleId = curTimeSet.Id;
 
                     foreach (var weight in graphModel.Weights.Where(w => w.EdgeModel.Vertice1.Id == cur.Value.Vertice2.Id))
@@ -515,15 +514,17 @@ namespace MagSimulator.Helpers
 
                     tet = 0;
                     // Paths are stored destination-first, so decreasing the index walks forward
-                    // from the driver's position toward w. Travel time is added until w is reached
-                    // or the time set passes timeSampleId.
+                    // from the driver's position toward w. Travel time, each edge at the time set it
+                    // is entered in, is added until w is reached or the time set passes
+                    // timeSampleId. tet is then the time set in which w is reached.
                     while (firstW_in_path_i > w_in_path_i && tet <= timeSampleId)
                     {
                         curTimeSet = graphModel.TimeSets.FirstOrDefault(t => t.timeFrom <= curTime.AddSeconds(cost) && t.timeTo > curTime.AddSeconds(cost));
                         tet = curTimeSet.Id;
-                        cost += graphModel.Weights[driver.CurPath.Path[firstW_in_path_i].RelatedWeightModel].costFromJW(timeSampleId, curTime.AddSeconds(cost), 0, driver.Method, driver.IsExtraPolite, curTimeSet.timeTo);
+                        cost += graphModel.Weights[driver.CurPath.Path[firstW_in_path_i].RelatedWeightModel].costFromJW(tet, curTime.AddSeconds(cost), 0, driver.Method, driver.IsExtraPolite, curTimeSet.timeTo);
                         firstW_in_path_i--;
                     }
+                    tet = graphModel.TimeSets.FirstOrDefault(t => t.timeFrom <= curTime.AddSeconds(cost) && t.timeTo > curTime.AddSeconds(cost)).Id;
 
 
                     // Only drivers reaching w inside the same time set are candidates.
@@ -561,19 +562,20 @@ namespace MagSimulator.Helpers
                 // makes the driver's own current edges cost without its occupancy.
                 var p = A_Star_Threshold(graphModel, driverP.Value.CurPos, driverP.Value.FinalPos, driverP.Value.LastPointTime, driverP.Value, true);
 
-                var path = p.First().path;
+                var path = p?.FirstOrDefault().path;
 
-                // Only a best route that avoids w counts as a success and changes any state.
-                if (!path.Any(p => (object)p == (object)w.EdgeModel))
+                // Only a best route that avoids w counts as a success and changes any state; a
+                // search that found no route changes nothing.
+                if (path != null && !path.Any(p => (object)p == (object)w.EdgeModel))
                 {
                     if (!curDriverGuid.HasValue)
                         driverP.Value.RiskRenavigateSucess++;
                     else
                         driverP.Value.ThresRenavigateSucess++;
 
+                    cost = 0;
                     for (int i = driverP.Value.CurPath.Path.Count - 1; i >= 0; i--)
                     {
-                        cost = 0;
                         curTimeSet = graphModel.TimeSets.FirstOrDefault(t => t.timeFrom <= driverP.Value.LastPointTime.AddSeconds(cost) && t.timeTo > driverP.Value.LastPointTime.AddSeconds(cost));
                         timeSampleId = curTimeSet.Id;
                         cost += graphModel.Weights[driverP.Value.CurPath.Path[i].RelatedWeightModel].costFromJW(timeSampleId, driverP.Value.LastPointTime.AddSeconds(cost), 0, driverP.Value.Method, driverP.Value.IsExtraPolite, curTimeSet.timeTo);
