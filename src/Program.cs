@@ -45,6 +45,7 @@ namespace MagSimulator
             double x1 = double.Parse(arr[0]);
             double y1 = double.Parse(arr[1]);
             s = sr.ReadLine();
+            arr = s.Split(' ');
             double x2 = double.Parse(arr[0]);
             double y2 = double.Parse(arr[1]);
             sr.Close();
@@ -393,6 +394,7 @@ namespace MagSimulator
                             // ascending order, so the most overloaded edges are renavigated first.
                             var renavigateToDo = new SortedList<double, RenavigateModel>();
 
+                            cost = 0;
                             for (int event_index2 = best.minEdges.Count - 1; event_index2 >= 0; event_index2--)
                             {
                                 ts = g.TimeSets.FirstOrDefault(t => t.timeFrom <= curTime.AddSeconds(cost) && t.timeTo > curTime.AddSeconds(cost));
@@ -579,11 +581,6 @@ namespace MagSimulator
                 var numG = 0;
                 var driverInfoAlone = listGraphs.First().ControlledDrivers[i];
 
-                tryFirst[numG] += driverInfoAlone.RiskRenavigateTry;
-                totalRen[numG] += driverInfoAlone.RiskRenavigateSucess;
-                tryThrFirst[numG] += driverInfoAlone.ThresRenavigateTry;
-                totalThr[numG] += driverInfoAlone.ThresRenavigateSucess;
-
                 duraTimeAlone = 0;
                 extraTimeAlone = 0;
                 bestAlone = 0;
@@ -632,7 +629,7 @@ namespace MagSimulator
                         {
                             ts = g.TimeSets.FirstOrDefault(t => t.timeFrom <= driverInfo.BeginsAt.AddSeconds(cost) && t.timeTo > driverInfo.BeginsAt.AddSeconds(cost));
                             timeSampleId = ts.Id;
-                            if (g.Weights[bestPathAlone.Item2[event_index2].RelatedWeightModel].CostByTime[timeSampleId].RiskOccured && g.Weights[bestPathAlone.Item2[event_index2].RelatedWeightModel].CostByTime[timeSampleId].OccuredAt < curTime.AddSeconds(cost))
+                            if (g.Weights[bestPathAlone.Item2[event_index2].RelatedWeightModel].CostByTime[timeSampleId].RiskOccured && g.Weights[bestPathAlone.Item2[event_index2].RelatedWeightModel].CostByTime[timeSampleId].OccuredAt < driverInfo.BeginsAt.AddSeconds(cost))
                                 totalRiskAlt[numG]++;
                             if (g.Weights[bestPathAlone.Item2[event_index2].RelatedWeightModel].CostByTime[timeSampleId].CurSampleSize > g.Weights[bestPathAlone.Item2[event_index2].RelatedWeightModel].JWThreshold)
                             {
@@ -653,7 +650,7 @@ namespace MagSimulator
                         {
                             ts = g.TimeSets.FirstOrDefault(t => t.timeFrom <= driverInfo.BeginsAt.AddSeconds(cost) && t.timeTo > driverInfo.BeginsAt.AddSeconds(cost));
                             timeSampleId = ts.Id;
-                            if (g.Weights[driverInfo.CompletedPath[event_index].RelatedWeightModel].CostByTime[timeSampleId].RiskOccured && g.Weights[driverInfo.CompletedPath[event_index].RelatedWeightModel].CostByTime[timeSampleId].OccuredAt < curTime.AddSeconds(cost))
+                            if (g.Weights[driverInfo.CompletedPath[event_index].RelatedWeightModel].CostByTime[timeSampleId].RiskOccured && g.Weights[driverInfo.CompletedPath[event_index].RelatedWeightModel].CostByTime[timeSampleId].OccuredAt < driverInfo.BeginsAt.AddSeconds(cost))
                                 totalRisk[numG]++;
                             if (g.Weights[driverInfo.CompletedPath[event_index].RelatedWeightModel].CostByTime[timeSampleId].CurSampleSize > g.Weights[driverInfo.CompletedPath[event_index].RelatedWeightModel].JWThreshold)
                             {
