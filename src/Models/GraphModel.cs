@@ -1,5 +1,3 @@
-using MagSimulator.Models;
-using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -83,8 +81,8 @@ class GraphModel
             newW.Distance = w.Distance;
             newW.JWDistance = w.JWDistance;
             newW.SpeedLimit = w.SpeedLimit;
-            newW.stpes = w.stpes;
-            newW.stpesL = w.stpesL;
+            newW.steps = w.steps;
+            newW.stepsL = w.stepsL;
             newW.innerCoef = w.innerCoef;
             newW.minCoef = w.minCoef;
             // Binds the copied weight to the copied edge, not the source edge, so the copy shares
@@ -339,9 +337,9 @@ class WeightModel
             // is 60, so the result is 40 plus 60% of the next cost.
             double costWaited = cost - (timeSampleLimit.Value - curTime).TotalSeconds;
             if (costWaited < 0) Console.WriteLine("ERROR");
-            costCoef *= (double)costWaited / cost;
-            if (cost*( (double)(1 - costWaited/cost)) + costCoef < 0) Console.WriteLine("ERROR");
-            cost = cost * ((double)(1 - costWaited / cost)) + costCoef;
+            costCoef *= costWaited / cost;
+            if (cost * (1 - costWaited / cost) + costCoef < 0) Console.WriteLine("ERROR");
+            cost = cost * (1 - costWaited / cost) + costCoef;
         }
         return cost;
     }
@@ -358,8 +356,8 @@ class WeightModel
     public List<Point> points { get; set; } = new List<Point>();
     public double innerCoef { get; set; } = 0;
     public double minCoef { get; set; } = 1;
-    public int stpes = 0;
-    public int stpesL = 0;
+    public int steps = 0;
+    public int stepsL = 0;
 
     /// <summary>
     /// Fits JWThreshold and JWThresholdLength to the speed ratio against sample size, by a step
@@ -368,8 +366,8 @@ class WeightModel
     /// </summary>
     public void JWFit(double optimalSampleSize, double err, double minStep, Random r)
     {
-        stpes = 0;
-        stpesL = 0;
+        steps = 0;
+        stepsL = 0;
         double sl = this.SpeedLimit;
         double temSpeed = 0;
         for (int i = 0; i < CostByTime.Count; i++)
@@ -421,7 +419,7 @@ class WeightModel
             // when neither direction improves, and the search stops below minStep.
             while (rtemp > err)
             {
-                stpes++;
+                steps++;
                 res = threshold + thisStep;
                 rcur = 0;
                 for (int i = 0; i < points.Count; i++)
@@ -472,9 +470,9 @@ class WeightModel
             thisStep = 1;
             while (rtemp > err * 0.01)
             {
-                stpesL++;
+                stepsL++;
                 double res2 = leng + thisStep;
-                if ((thisStep) < minStep || leng > 0.2 * JWThreshold) {
+                if (thisStep < minStep || leng > 0.2 * JWThreshold) {
                     break;
                 }
                 rcur = 0;
@@ -540,7 +538,7 @@ class CostInfo
     {
         // Load adds to risk only above threshold, rising 1 for every 5 samples over it.
         double pooledCoef = CurSampleSize > threshold ? 1 + (CurSampleSize - threshold) / 5 : 0;
-        double speedCoef = Math.Pow(5, (double)AverageSpeed / 50 * (AverageSpeed/speedLimit)) / 5;
+        double speedCoef = Math.Pow(5, AverageSpeed / 50 * (AverageSpeed/speedLimit)) / 5;
         // The combined term counts only when its product reaches 2.
         double combinedCoef = speedCoef * pooledCoef < 2 ? 0 : speedCoef * pooledCoef;
         // Extra risk is capped at 0.3 above BaseRisk.
