@@ -223,8 +223,8 @@ namespace MagSimulator.Helpers
             List<(double price, List<EdgeModel> path)> ret = [];
 
             var bestCost = -1.0;
-            var t = true;
-            while ((ret.Count < 5) && t)
+            var searching = true;
+            while ((ret.Count < 5) && searching)
             {
 
                 // dist is the search key and may include risk, the overlap scaling and delays.
@@ -293,14 +293,14 @@ namespace MagSimulator.Helpers
                     // route.
                     if (bestCost != -1 && distReal[cur.Value.Vertice1.Id] > bestCost)
                     {
-                        t = false;
+                        searching = false;
                         break;
                     }
 
                     curTimeSet = graphModel.TimeSets.FirstOrDefault(t => t.timeFrom <= curTime.AddSeconds(distReal[cur.Value.Vertice2.Id]) && t.timeTo > curTime.AddSeconds(distReal[cur.Value.Vertice2.Id]));
                     if (curTimeSet == null)
                     {
-                        t = false;
+                        searching = false;
                         break;
                     }
                     timeSampleId = curTimeSet.Id;
@@ -351,10 +351,10 @@ namespace MagSimulator.Helpers
                         {
                             // Keep at most one open entry per target vertex: the cheaper edge
                             // replaces the queued one.
-                            if (visitedEdges.Any(t => (object)t.Value.Vertice2 == (object)weight.EdgeModel.Vertice2))
+                            if (visitedEdges.Any(t => t.Value.Vertice2 == weight.EdgeModel.Vertice2))
                             {
-                                var a = visitedEdges.First(t => (object)t.Value.Vertice2 == (object)weight.EdgeModel.Vertice2);
-                                visitedEdges.Remove(a.Key);
+                                var queued = visitedEdges.First(t => t.Value.Vertice2 == weight.EdgeModel.Vertice2);
+                                visitedEdges.Remove(queued.Key);
                             }
 
                             // Same nudge as above. It runs after the old entry for this vertex is
@@ -378,7 +378,7 @@ namespace MagSimulator.Helpers
 
                         if (distReal[toModelId] == int.MaxValue)
                         {
-                            t = false;
+                            searching = false;
                             break;
                         }
 
@@ -438,7 +438,7 @@ namespace MagSimulator.Helpers
 
                             if (cond.Any())
                             {
-                                t = false;
+                                searching = false;
                                 break;
                             }
 
@@ -487,7 +487,7 @@ namespace MagSimulator.Helpers
             SortedList<double, DriverInformation> sortedDrivers = new();
             TimeSet curTimeSet = null;
             double cost = 0;
-            int tet;
+            int reachedTimeSampleId;
 
             foreach (var driverGuid in w.CostByTime[timeSampleId].DriversAtTimeIds)
             {
@@ -498,7 +498,7 @@ namespace MagSimulator.Helpers
                 {
 
                     // Drivers whose current path does not contain w's edge are skipped.
-                    var w_in_path = driver.CurPath.Path.Where(t => (object)t == (object)w.EdgeModel).FirstOrDefault();
+                    var w_in_path = driver.CurPath.Path.Where(t => t == w.EdgeModel).FirstOrDefault();
                     if (w_in_path == null)
                     {
                         continue;
@@ -506,29 +506,29 @@ namespace MagSimulator.Helpers
                     // Start from the seconds between curTime and the driver's last point time.
                     cost = (driver.LastPointTime - curTime).TotalSeconds;
 
-                    var firstW_in_path = driver.CurPath.Path.Where(t => (object)t.Vertice1 == (object)driver.CurPos).First();
+                    var firstW_in_path = driver.CurPath.Path.Where(t => t.Vertice1 == driver.CurPos).First();
 
                     int firstW_in_path_i = driver.CurPath.Path.IndexOf(firstW_in_path);
 
                     int w_in_path_i = driver.CurPath.Path.IndexOf(w_in_path);
 
-                    tet = 0;
+                    reachedTimeSampleId = 0;
                     // Paths are stored destination-first, so decreasing the index walks forward
                     // from the driver's position toward w. Travel time, each edge at the time set it
                     // is entered in, is added until w is reached or the time set passes
-                    // timeSampleId. tet is then the time set in which w is reached.
-                    while (firstW_in_path_i > w_in_path_i && tet <= timeSampleId)
+                    // timeSampleId. reachedTimeSampleId is then the time set in which w is reached.
+                    while (firstW_in_path_i > w_in_path_i && reachedTimeSampleId <= timeSampleId)
                     {
                         curTimeSet = graphModel.TimeSets.FirstOrDefault(t => t.timeFrom <= curTime.AddSeconds(cost) && t.timeTo > curTime.AddSeconds(cost));
-                        tet = curTimeSet.Id;
-                        cost += graphModel.Weights[driver.CurPath.Path[firstW_in_path_i].RelatedWeightModel].costFromJW(tet, curTime.AddSeconds(cost), 0, driver.Method, driver.IsExtraPolite, curTimeSet.timeTo);
+                        reachedTimeSampleId = curTimeSet.Id;
+                        cost += graphModel.Weights[driver.CurPath.Path[firstW_in_path_i].RelatedWeightModel].costFromJW(reachedTimeSampleId, curTime.AddSeconds(cost), 0, driver.Method, driver.IsExtraPolite, curTimeSet.timeTo);
                         firstW_in_path_i--;
                     }
-                    tet = graphModel.TimeSets.FirstOrDefault(t => t.timeFrom <= curTime.AddSeconds(cost) && t.timeTo > curTime.AddSeconds(cost)).Id;
+                    reachedTimeSampleId = graphModel.TimeSets.FirstOrDefault(t => t.timeFrom <= curTime.AddSeconds(cost) && t.timeTo > curTime.AddSeconds(cost)).Id;
 
 
                     // Only drivers reaching w inside the same time set are candidates.
-                    if (tet != timeSampleId)
+                    if (reachedTimeSampleId != timeSampleId)
                         continue;
 
                     // cost is seconds until w. Above 500 the score is 100, otherwise 600 - cost.
@@ -538,21 +538,21 @@ namespace MagSimulator.Helpers
                     risk *= driver.IsAutonomus ? 1 : 4;
 
                     // If any alternative path avoids w's start vertex, the score is divided by 10.
-                    if (driver.AltPaths.Any(alt => !alt.Path.Any(e => (object)e.Vertice1 == (object)w.EdgeModel.Vertice1)))
+                    if (driver.AltPaths.Any(alt => !alt.Path.Any(e => e.Vertice1 == w.EdgeModel.Vertice1)))
                         risk /= 10;
                     while (sortedDrivers.ContainsKey(risk)) risk += 0.0001;
                     sortedDrivers.Add(risk, driver);
                 }
             }
 
-            var a = 0;
+            var rerouted = 0;
             // SortedList is ascending, so the ten lowest scores are tried first.
-            var r = sortedDrivers.Take(10).ToList();
-            while (a < 3 && r.Any())
+            var candidates = sortedDrivers.Take(10).ToList();
+            while (rerouted < 3 && candidates.Any())
             {
 
 
-                var driverP = r.First();
+                var driverP = candidates.First();
                 if (!curDriverGuid.HasValue)
                     driverP.Value.RiskRenavigateTry++;
                 else
@@ -560,13 +560,13 @@ namespace MagSimulator.Helpers
 
                 // Reroute from the driver's current position and last point time. The true flag
                 // makes the driver's own current edges cost without its occupancy.
-                var p = A_Star_Threshold(graphModel, driverP.Value.CurPos, driverP.Value.FinalPos, driverP.Value.LastPointTime, driverP.Value, true);
+                var routes = A_Star_Threshold(graphModel, driverP.Value.CurPos, driverP.Value.FinalPos, driverP.Value.LastPointTime, driverP.Value, true);
 
-                var path = p?.FirstOrDefault().path;
+                var path = routes?.FirstOrDefault().path;
 
                 // Only a best route that avoids w counts as a success and changes any state; a
                 // search that found no route changes nothing.
-                if (path != null && !path.Any(p => (object)p == (object)w.EdgeModel))
+                if (path != null && !path.Any(p => p == w.EdgeModel))
                 {
                     if (!curDriverGuid.HasValue)
                         driverP.Value.RiskRenavigateSucess++;
@@ -583,7 +583,7 @@ namespace MagSimulator.Helpers
                         // Remove the driver's occupancy from every edge of the old path except the
                         // edge starting at its current position. When arrival crosses the time
                         // set's end, remove it from the next set too.
-                        if ((object)driverP.Value.CurPos != (object)driverP.Value.CurPath.Path[i].Vertice1)
+                        if (driverP.Value.CurPos != driverP.Value.CurPath.Path[i].Vertice1)
                         {
                             graphModel.Weights[driverP.Value.CurPath.Path[i].RelatedWeightModel].CostByTime[timeSampleId].CurSampleSize -= driverP.Value.SampleSize;
                             graphModel.Weights[driverP.Value.CurPath.Path[i].RelatedWeightModel].CostByTime[timeSampleId].DriversAtTimeIds.Remove(driverP.Value.DriverGuid);
@@ -597,7 +597,7 @@ namespace MagSimulator.Helpers
                     }
 
 
-                    var newPath = p.First();
+                    var newPath = routes.First();
 
                     // The old path is moved into CompletedPath before being replaced.
                     driverP.Value.CompletedPath.AddRange(driverP.Value.CurPath.Path);
@@ -611,7 +611,7 @@ namespace MagSimulator.Helpers
                     // Rebuild alternatives from this search. The route equal to the chosen one
                     // supplies CurPath's predicted time instead of being listed.
                     driverP.Value.AltPaths = [];
-                    foreach (var alt in p)
+                    foreach (var alt in routes)
                     {
                         cost = 0;
                         for (int i = alt.path.Count - 1; i >= 0; i--)
@@ -655,11 +655,11 @@ namespace MagSimulator.Helpers
                     }
 
                     // Only successful reroutes count toward the limit of three; every tried driver
-                    // is removed from r.
-                    a++;
+                    // is removed from candidates.
+                    rerouted++;
                 }
 
-                r.Remove(driverP);
+                candidates.Remove(driverP);
             }
         }
     }
