@@ -178,10 +178,10 @@ namespace MagSimulator
                     // These are per-edge delays in [0.5, 1.5), drawn once per trip. The same array
                     // is given to the trip's driver in every graph, so all methods see identical
                     // noise.
-                    var delayes = new double[textInput.Weights.Count];
+                    var delays = new double[textInput.Weights.Count];
                     for (var j = 0; j < textInput.Weights.Count; j++)
                     {
-                        delayes[j] = 0.5 + rand.NextDouble();
+                        delays[j] = 0.5 + rand.NextDouble();
                     }
 
                     foreach (var g in listGraphs)
@@ -281,7 +281,7 @@ namespace MagSimulator
                             RiskAvoid = g.Method.RiskAvoid,
                             SampleSize = SampleSize,
                             CurPath = null,
-                            DelayAtW = delayes,
+                            DelayAtW = delays,
                             CompletedPath = new(),
                             AltPaths = new List<PathInfo>(),
                         };
@@ -344,9 +344,9 @@ namespace MagSimulator
 
                             // A candidate matches the chosen path only if both tuple items are
                             // equal. The edge lists are compared by reference.
-                            var (gg, kk) = path;
-                            var (ll, mm) = best;
-                            if (gg == ll && kk == mm)
+                            var (pathCost, pathEdges) = path;
+                            var (bestCost, bestEdges) = best;
+                            if (pathCost == bestCost && pathEdges == bestEdges)
                             {
                                 driverInformation.CurPath.PredictedTime = cost;
                             }
@@ -556,7 +556,7 @@ namespace MagSimulator
             }
             while (CalibrationMode && runNum < numRuns);
 
-            using StreamWriter fileFina = new StreamWriter(Path.Combine($@".\OutputFinal{guidCurr}.txt"), false, Encoding.UTF8);
+            using StreamWriter fileFinal = new StreamWriter(Path.Combine($@".\OutputFinal{guidCurr}.txt"), false, Encoding.UTF8);
             double[] tryFirst = new double[listGraphs.Count()];
             double[] totalRen = new double[listGraphs.Count()];
             double[] tryThrFirst = new double[listGraphs.Count()];
@@ -595,9 +595,9 @@ namespace MagSimulator
                     var bestPathAlone = ShortestPath.A_Star_Threshold(graph, driverInfoAlone.StartPos, driverInfoAlone.FinalPos, driverInfoAlone.BeginsAt, driverInfoAlone, false).First();
                     cost = 0;
                     
-                    // Columns are index, first item of the solo best path, actual duration, and
+                    // Columns are index, price of the solo best path, actual duration, and
                     // cost, which is still 0 here.
-                    fileFina.Write($"{i}\t{bestPathAlone.Item1}\t{(driverInfoAlone.FinalTime.Value - driverInfoAlone.BeginsAt).TotalSeconds}\t{cost}\t");
+                    fileFinal.Write($"{i}\t{bestPathAlone.price}\t{(driverInfoAlone.FinalTime.Value - driverInfoAlone.BeginsAt).TotalSeconds}\t{cost}\t");
                 }
 
                 foreach (var g in listGraphs)
@@ -625,22 +625,22 @@ namespace MagSimulator
 
                         // This counts incidents and jams along the best path at the slot where
                         // each edge is entered.
-                        for (int event_index2 = bestPathAlone.Item2.Count - 1; event_index2 >= 0; event_index2--)
+                        for (int event_index2 = bestPathAlone.path.Count - 1; event_index2 >= 0; event_index2--)
                         {
                             ts = g.TimeSets.FirstOrDefault(t => t.timeFrom <= driverInfo.BeginsAt.AddSeconds(cost) && t.timeTo > driverInfo.BeginsAt.AddSeconds(cost));
                             timeSampleId = ts.Id;
-                            if (g.Weights[bestPathAlone.Item2[event_index2].RelatedWeightModel].CostByTime[timeSampleId].RiskOccured && g.Weights[bestPathAlone.Item2[event_index2].RelatedWeightModel].CostByTime[timeSampleId].OccuredAt < driverInfo.BeginsAt.AddSeconds(cost))
+                            if (g.Weights[bestPathAlone.path[event_index2].RelatedWeightModel].CostByTime[timeSampleId].RiskOccured && g.Weights[bestPathAlone.path[event_index2].RelatedWeightModel].CostByTime[timeSampleId].OccuredAt < driverInfo.BeginsAt.AddSeconds(cost))
                                 totalRiskAlt[numG]++;
-                            if (g.Weights[bestPathAlone.Item2[event_index2].RelatedWeightModel].CostByTime[timeSampleId].CurSampleSize > g.Weights[bestPathAlone.Item2[event_index2].RelatedWeightModel].JWThreshold)
+                            if (g.Weights[bestPathAlone.path[event_index2].RelatedWeightModel].CostByTime[timeSampleId].CurSampleSize > g.Weights[bestPathAlone.path[event_index2].RelatedWeightModel].JWThreshold)
                             {
                                 totalThrAlt[numG]++;
-                                if (g.Weights[bestPathAlone.Item2[event_index2].RelatedWeightModel].CostByTime[timeSampleId].CurSampleSize > g.Weights[bestPathAlone.Item2[event_index2].RelatedWeightModel].JWThreshold + g.Weights[bestPathAlone.Item2[event_index2].RelatedWeightModel].JWThresholdLength)
+                                if (g.Weights[bestPathAlone.path[event_index2].RelatedWeightModel].CostByTime[timeSampleId].CurSampleSize > g.Weights[bestPathAlone.path[event_index2].RelatedWeightModel].JWThreshold + g.Weights[bestPathAlone.path[event_index2].RelatedWeightModel].JWThresholdLength)
                                 {
                                     totalRenAlt[numG]++;
                                 }
                             }
-                            cost += g.Weights[bestPathAlone.Item2[event_index2].RelatedWeightModel].costFromJW(timeSampleId, driverInfo.BeginsAt.AddSeconds(cost), 0, driverInfo.Method, driverInfo.IsExtraPolite, ts.timeTo);
-                            if (!driverInfo.IsAutonomus) cost += driverInfo.DelayAtW[bestPathAlone.Item2[event_index2].RelatedWeightModel];
+                            cost += g.Weights[bestPathAlone.path[event_index2].RelatedWeightModel].costFromJW(timeSampleId, driverInfo.BeginsAt.AddSeconds(cost), 0, driverInfo.Method, driverInfo.IsExtraPolite, ts.timeTo);
+                            if (!driverInfo.IsAutonomus) cost += driverInfo.DelayAtW[bestPathAlone.path[event_index2].RelatedWeightModel];
                         }
 
                         cost = 0;
@@ -665,11 +665,11 @@ namespace MagSimulator
                         }
 
                         
-                        // Columns are index, first item of the best path, actual duration, and
+                        // Columns are index, price of the best path, actual duration, and
                         // re-priced cost of the completed path.
-                        fileFina.Write($"{i}\t{bestPathAlone.Item1}\t{(driverInfo.FinalTime.Value - driverInfo.BeginsAt).TotalSeconds}\t{cost}\t");
+                        fileFinal.Write($"{i}\t{bestPathAlone.price}\t{(driverInfo.FinalTime.Value - driverInfo.BeginsAt).TotalSeconds}\t{cost}\t");
 
-                        extraTimeAlone += bestPathAlone.Item1;
+                        extraTimeAlone += bestPathAlone.price;
                         duraTimeAlone += (driverInfo.FinalTime.Value - driverInfo.BeginsAt).TotalSeconds;
                         bestAlone++;
                     }
@@ -677,8 +677,8 @@ namespace MagSimulator
                 }
 
                 // Each row ends with the trip's departure time from the planning graph.
-                fileFina.Write($"{listGraphs.First().ControlledDrivers[i].BeginsAt.ToShortTimeString()}");
-                fileFina.WriteLine();
+                fileFinal.Write($"{listGraphs.First().ControlledDrivers[i].BeginsAt.ToShortTimeString()}");
+                fileFinal.WriteLine();
             }
 
             var numAllJams = 0;
@@ -704,7 +704,7 @@ namespace MagSimulator
                     }
                 }
             }
-            fileFina.WriteLine($"Light TH Def\t{numAllJams}\tHard TH Def\t{numHardJams}");
+            fileFinal.WriteLine($"Light TH Def\t{numAllJams}\tHard TH Def\t{numHardJams}");
 
             foreach (var g in listGraphs)
             {
@@ -712,7 +712,7 @@ namespace MagSimulator
                 var numHardJamsAvg = 0;
                 long timeCountAllAvg = 0;
                 var numConstrTime = 0;
-                double sumConjazmtion = 0.0;
+                double sumCongestion = 0.0;
                 foreach (var w in g.Weights)
                 {
                     for (int i = 0; i < w.CostByTime.Count; i++)
@@ -723,7 +723,7 @@ namespace MagSimulator
                         }
                         // A positive sum means more load than the baseline across the counted
                         // slots.
-                        sumConjazmtion += w.CostByTime[i].CurSampleSize - w.CostByTime[i].SampleSize;
+                        sumCongestion += w.CostByTime[i].CurSampleSize - w.CostByTime[i].SampleSize;
                         if (w.CostByTime[i].CurSampleSize > w.CostByTime[i].SampleSize)
                         {
                             numConstrTime++;
@@ -743,16 +743,16 @@ namespace MagSimulator
                     }
                 }
 
-                fileFina.WriteLine($"Light TH\t{numAllJamsAvg}\tHard TH\t{numHardJamsAvg}\tavgTimeTillRik\t{timeCountAllAvg / Math.Max(g.RiskRen, 1)}");
+                fileFinal.WriteLine($"Light TH\t{numAllJamsAvg}\tHard TH\t{numHardJamsAvg}\tavgTimeTillRik\t{timeCountAllAvg / Math.Max(g.RiskRen, 1)}");
             }
             for (int i = 0; i < listGraphs.Count(); i++)
             {
                 // Two rows per method: renavigation counts and successes, then incidents and jams
                 // on the best path versus the driven path.
-                fileFina.WriteLine($"{listGraphs.ElementAt(i).RiskRen}\t{tryFirst[i]}\t{totalRen[i]}\t{listGraphs.ElementAt(i).THRen}\t{tryThrFirst[i]}\t{totalThr[i]}");
-                fileFina.WriteLine($"{totalRiskAlt[i]}\t{totalRisk[i]}\t{totalThrAlt[i]}\t{totalThrCompleted[i]}\t{totalRenAlt[i]}\t{totalRenCompleted[i]}");
+                fileFinal.WriteLine($"{listGraphs.ElementAt(i).RiskRen}\t{tryFirst[i]}\t{totalRen[i]}\t{listGraphs.ElementAt(i).THRen}\t{tryThrFirst[i]}\t{totalThr[i]}");
+                fileFinal.WriteLine($"{totalRiskAlt[i]}\t{totalRisk[i]}\t{totalThrAlt[i]}\t{totalThrCompleted[i]}\t{totalRenAlt[i]}\t{totalRenCompleted[i]}");
             }
-            fileFina.Close();
+            fileFinal.Close();
         }
     }
 }
