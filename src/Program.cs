@@ -65,8 +65,6 @@ namespace MagSimulator
             int timeSampleId = -1;
             TimeSet startTimeSample = null;
             int startTimeSampleId = -1;
-            List<(List<EdgeModel>, DateTime)> AllMoved = new List<(List<EdgeModel>, DateTime)>();
-            List<(List<EdgeModel>, DateTime)> NotMoved = new List<(List<EdgeModel>, DateTime)>();
             double cost = 0;
             // Each committed driver adds this many units to the load of every slot its route
             // occupies.
@@ -683,7 +681,6 @@ namespace MagSimulator
 
             var numAllJams = 0;
             var numHardJams = 0;
-            long timeCountAll = 0;
             // Baseline jam counts use SampleSize on the reference copy, only for slots starting no
             // later than the final clock.
             foreach (var wei in graph.Weights)
